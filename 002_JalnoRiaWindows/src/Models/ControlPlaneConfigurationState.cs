@@ -1,0 +1,9 @@
+namespace JalnoRia.Windows.Models;
+
+public enum ControlPlaneConfigurationState
+{
+    WaitingForApproval,
+    GettingConfig,
+    Ready,
+    Disabled
+}

@@ -1,0 +1,10 @@
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace JalnoRia.Windows.Services;
+
+public interface IDeviceIdentityStore
+{
+    Task<bool> ExistsAsync(string deviceIdentifier, CancellationToken cancellationToken);
+    Task<DeviceIdentity> LoadOrCreateAsync(string deviceIdentifier, CancellationToken cancellationToken);
+}

@@ -1,0 +1,6 @@
+namespace JalnoRia.Windows.Services;
+
+public interface IDeviceInfoProvider
+{
+    DeviceInfo GetDeviceInfo();
+}

@@ -1,0 +1,8 @@
+namespace JalnoRia.Windows.Services;
+
+public enum WindowsServiceInstallationState
+{
+    Installed,
+    Missing,
+    Unknown
+}
