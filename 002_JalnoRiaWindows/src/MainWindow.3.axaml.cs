@@ -5,10 +5,13 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using System;
 using System.Net.Http;
 using System.Net.NetworkInformation;
 using System.Text.Json;
+using JalnoRia.Windows.Models;
 using JalnoRia.Windows.Services;
 
 namespace JalnoRia.Windows;
@@ -21,7 +24,7 @@ public sealed partial class MainWindow : Window
     /// Shows a modal add or edit dialog. Returns null unless Save succeeds. A non-null existing
     /// profile fills both boxes and names it in the title.
     /// </summary>
-    private ProfileDialogResult? ShowProfileDialog(ProfileProfile? existing)
+    private ProfileDialogResult? ShowProfileDialog(ProfileEntry? existing)
     {
         var dialog = new Window
         {
@@ -146,5 +149,57 @@ public sealed partial class MainWindow : Window
         dialog.Content = ModalShield(stack, 560);
         ShowModal(dialog);
         return result;
+    }
+
+    private static IBrush FloatingPageBackground { get; } = Brush("#0F172A");
+
+    private static IBrush Brush(string hex) => new SolidColorBrush(Color.Parse(hex));
+
+    private static Button PrimaryButton(string text)
+    {
+        var button = new Button { Content = text, Height = 36, Background = Brush("#2563EB") };
+        button.Classes.Add("primaryAction");
+        return button;
+    }
+
+    private static Button SecondaryButton(string text)
+        => new() { Content = text, Height = 36, Background = Brush("#334155"), Foreground = Brush("#F8FAFC") };
+
+    /// <summary>
+    /// Centres the dialog content and keeps it no wider than maxWidth.
+    /// </summary>
+    private static Control ModalShield(Control content, double maxWidth)
+        => new Border
+        {
+            Background = FloatingPageBackground,
+            Child = new Border { MaxWidth = maxWidth, HorizontalAlignment = HorizontalAlignment.Center, Child = content }
+        };
+
+    /// <summary>
+    /// Shows the dialog modally over this window and returns once it has closed.
+    /// </summary>
+    private void ShowModal(Window dialog)
+    {
+        var frame = new DispatcherFrame();
+        dialog.Closed += (_, _) => frame.Continue = false;
+        _ = dialog.ShowDialog(this);
+        Dispatcher.UIThread.PushFrame(frame);
+    }
+
+    private static bool TryParseRemoteProfileUrl(string url, out Uri uri)
+        => Uri.TryCreate(url, UriKind.Absolute, out uri!) && uri.Scheme == Uri.UriSchemeHttps;
+
+    /// <summary>
+    /// Enter in a dialog box acts like the dialog's accept button, the last button it holds.
+    /// </summary>
+    private static void DialogTextBox_OnKeyDown(object? sender, KeyEventArgs e)
+    {
+        if (e.Key != Key.Enter || sender is not Control box || TopLevel.GetTopLevel(box) is not Window dialog)
+        {
+            return;
+        }
+
+        dialog.GetLogicalDescendants().OfType<Button>().LastOrDefault()?.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        e.Handled = true;
     }
 }

@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
         catch (Exception ex)
         {
             AppendLog("Profile switch failed: " + ex.Message);
-            SetDisconnected(applyDisconnectingState: true);
+            SetDisconnected();
             _connectedProfileId = null;
         }
         finally

@@ -58,6 +58,9 @@ public sealed partial class MainWindow : Window
     public MainWindow()
     {
         InitializeComponent();
+#if DEBUG
+        this.AttachDevTools();
+#endif
         Title = "JalnoRia corp " + GetAppVersion();
         ConfigureLanguageSelector();
         ApplyLanguage();
@@ -445,7 +448,7 @@ public sealed partial class MainWindow : Window
                 _connectedProfileId = selected.Id;
                 await BeginConnectionSessionAsync(selected, DateTimeOffset.UtcNow);
             }
-            SetConnected(countDuration: true);
+            SetConnected();
             AppendLog("VPN started.");
         }
         catch (Exception ex)

@@ -10,3 +10,15 @@ public sealed class UpdateMetadata
     [JsonPropertyName("windows_corp")]
     public WindowsUpdateMetadata? WindowsCorp { get; set; }
 }
+
+public sealed class WindowsUpdateMetadata
+{
+    [JsonPropertyName("version")]
+    public string Version { get; set; } = "";
+
+    [JsonPropertyName("url")]
+    public string Url { get; set; } = "";
+
+    [JsonPropertyName("sha256")]
+    public string Sha256 { get; set; } = "";
+}

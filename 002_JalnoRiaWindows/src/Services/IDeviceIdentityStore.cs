@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using JalnoRia.Windows.Services.Security;
 
 namespace JalnoRia.Windows.Services;
 

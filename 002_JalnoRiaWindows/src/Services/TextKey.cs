@@ -47,5 +47,10 @@ public enum TextKey
     GetVpnProfiles,
     EnrollmentToken,
     WaitingForApproval,
-    GettingConfig
+    GettingConfig,
+    HeaderUpdateClient,
+    UpdateClientChecking,
+    Edit,
+    Name,
+    ProfileDialogValidationError
 }

@@ -1,0 +1,62 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Headless.XUnit;
+using JalnoRia.Windows.Models;
+using JalnoRia.Windows.Services;
+using Xunit;
+
+[assembly: AvaloniaTestApplication(typeof(JalnoRia.Windows.Tests.MainWindowTests))]
+
+namespace JalnoRia.Windows.Tests;
+
+public sealed class MainWindowTests
+{
+    public static AppBuilder BuildAvaloniaApp()
+        => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+
+    [AvaloniaFact]
+    public async Task WindowOpensWithItsControlsAndSettingsAndRemembersTheLanguage()
+    {
+        var store = new ProfileStore();
+        await store.SaveAsync(new AppSettings
+        {
+            Language = "ru",
+            Profiles = [new ProfileEntry { Id = "p1", Name = "Office", Url = "https://vpn.example/office.json" }],
+            LastSelectedProfileId = "p1"
+        });
+
+        var window = new MainWindow();
+        window.Show();
+        for (var wait = 0; wait < 200 && window.ConnectionButton.Content is null; wait++)
+        {
+            await Task.Delay(50);
+        }
+        await Task.Delay(200);
+
+        foreach (var name in new[]
+                 {
+                     "LanguageSelector", "AppUpdateButton", "NetworkIdentityText", "ProfilesTitleText", "ProfilesList",
+                     "AddProfileButton", "EditProfileButton", "DeleteProfileButton", "ValidateProfileButton",
+                     "RequestProfilesButton", "ConnectionTitleText", "ActiveProfileText", "ConnectionStatusText",
+                     "ConnectionButton", "InstallServiceButton", "DurationLabelText", "DurationText", "NetworkUsageText",
+                     "ResourceUsageLabelText", "ResourceUsageText", "UploadRateText", "DownloadRateText",
+                     "NetworkActivityTitleText", "NetworkActivityGraph", "LogsTitleText", "LogScrollViewer", "LogPanel"
+                 })
+        {
+            Assert.NotNull(window.FindControl<Control>(name));
+        }
+        Assert.True(Logged(window, "Ready."));
+        Assert.Equal("Office", window.ActiveProfileText.Text);
+        Assert.Equal("Профили", window.ProfilesTitleText.Text);
+
+        window.LanguageSelector.SelectedItem = Localization.SupportedLanguages.Single(option => option.Code == "en");
+        Assert.Equal("Profiles", window.ProfilesTitleText.Text);
+        await Task.Delay(200);
+        Assert.Equal("en", (await store.LoadAsync()).Language);
+        window.Close();
+    }
+
+    private static bool Logged(MainWindow window, string text)
+        => window.LogPanel.Children.OfType<SelectableTextBlock>().Any(line => line.Text?.EndsWith(text) == true);
+}
