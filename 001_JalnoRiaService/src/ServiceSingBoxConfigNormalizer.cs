@@ -16,7 +16,7 @@ internal static class ServiceSingBoxConfigNormalizer
     /// </summary>
     public static string Normalize(string json, out bool changed)
     {
-        var root = JsonNode.Parse(json)?.AsObject()
+        var root = JsonNode.Parse(json) as JsonObject
             ?? throw new JsonException("Config root must be a JSON object.");
 
         changed = NormalizeDnsServers(root);

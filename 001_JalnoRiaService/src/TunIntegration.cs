@@ -16,6 +16,6 @@ internal sealed record TunInterfaceSnapshot(
     string[] UnicastAddresses,
     string[] DnsServers);
 
-internal sealed record TunInboundExpectation(string InterfaceName, string[] Addresses);
+internal sealed record TunInboundExpectation(string? InterfaceName, string[] Addresses);
 
 internal sealed record TunExpectation(IReadOnlyList<TunInboundExpectation> Inbounds);
