@@ -1,4 +1,6 @@
 using System.Buffers.Text;
+using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using JalnoRia.Windows.Models;
 
@@ -26,7 +28,14 @@ internal sealed record VpnStartAuthorization(
     string DeviceIdentifier,
     Guid ProfileId,
     string SourceUrl,
-    VpnStartPolicyLease Lease);
+    VpnStartPolicyLease Lease)
+{
+    /// <summary>
+    /// The form a manifest lists its source URL in: lowercase hex SHA-256 of the UTF-8 URL.
+    /// </summary>
+    public static string HashSourceUrl(string sourceUrl)
+        => Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(sourceUrl)));
+}
 
 internal sealed record OpenVpnCredentialPolicy(
     string DeviceIdentifier,

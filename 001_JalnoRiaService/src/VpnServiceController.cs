@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using JalnoRia.Windows.Models;
 using JalnoRia.Windows.Services;
@@ -222,7 +220,7 @@ internal sealed class VpnServiceController(string singBoxPath, string openVpnPat
 
         var manifest = payload.Profiles.FirstOrDefault(profile => profile.ProfileId == authorization.ProfileId)
             ?? throw new InvalidDataException("Profile is not listed in the policy lease.");
-        var sourceUrlSha256 = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(authorization.SourceUrl)));
+        var sourceUrlSha256 = VpnStartAuthorization.HashSourceUrl(authorization.SourceUrl);
         if (!string.Equals(sourceUrlSha256, manifest.SourceUrlSha256, StringComparison.Ordinal))
         {
             throw new InvalidDataException("Profile source does not match the policy lease.");

@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Net;
 using System.Net.Http.Json;
-using System.Security.Cryptography;
-using System.Text;
 using System.Text.Json;
 using JalnoRia.Windows.Models;
 using JalnoRia.Windows.Services.Security;
@@ -65,7 +63,7 @@ public sealed class ControlPlaneClient
         foreach (var manifest in sync.Profiles)
         {
             var profile = Read<ControlPlaneProfile>(await SendAsync(HttpMethod.Get, $"/api/v1/devices/profiles/{manifest.ProfileId}", null, signed: true, cancellationToken));
-            var sourceUrlSha256 = Convert.ToHexStringLower(SHA256.HashData(Encoding.UTF8.GetBytes(profile.SourceUrl ?? "")));
+            var sourceUrlSha256 = VpnStartAuthorization.HashSourceUrl(profile.SourceUrl ?? "");
             if (profile.ProfileId != manifest.ProfileId
                 || profile.Revision != manifest.Revision
                 || !string.Equals(sourceUrlSha256, manifest.SourceUrlSha256, StringComparison.OrdinalIgnoreCase))
