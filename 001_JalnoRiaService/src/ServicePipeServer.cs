@@ -13,11 +13,24 @@ internal sealed class ServicePipeServer(VpnServiceController controller) : Backg
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
-        while (true)
+        // The next instance exists before the current one is connected, so the pipe name never goes unserved;
+        // both waiting instances close when the service stops, so no client is left unanswered.
+        var pipe = CreatePipe();
+        var next = pipe;
+        try
         {
-            var pipe = CreatePipe();
-            await pipe.WaitForConnectionAsync(stoppingToken);
-            _ = ServeAsync(pipe, stoppingToken);
+            while (true)
+            {
+                next = CreatePipe();
+                await pipe.WaitForConnectionAsync(stoppingToken);
+                _ = ServeAsync(pipe, stoppingToken);
+                pipe = next;
+            }
+        }
+        finally
+        {
+            await pipe.DisposeAsync();
+            await next.DisposeAsync();
         }
     }
 

@@ -1,4 +1,5 @@
 using System.Buffers.Text;
+using System.IO.Pipes;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
@@ -71,6 +72,37 @@ public sealed class VpnServiceControllerTests
             new ServiceRequest("start", Authorization("http://127.0.0.1:9/profile.json", leaseDevice, validMinutes, hash)), default);
 
         Assert.Equal((false, error), (response.Success, response.Error));
+    }
+
+    [Fact]
+    public async Task PipeServer_AnswersTwoClientsAtOnce()
+    {
+        var server = new ServicePipeServer(NewController());
+        await server.StartAsync(default);
+        try
+        {
+            var answers = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Task.Run(async () =>
+            {
+                var answered = 0;
+                for (var i = 0; i < 40; i++)
+                {
+                    await using var pipe = new NamedPipeClientStream(".", ServicePipe.Name, PipeDirection.InOut, PipeOptions.Asynchronous);
+                    await pipe.ConnectAsync(2000);
+                    await using var writer = new StreamWriter(pipe, leaveOpen: true) { AutoFlush = true };
+                    using var reader = new StreamReader(pipe, leaveOpen: true);
+                    await writer.WriteLineAsync("""{"command":"status"}""");
+                    var response = JsonSerializer.Deserialize<ServiceResponse>(await reader.ReadLineAsync() ?? "", JsonOptions.Default);
+                    answered += response?.Status is null ? 0 : 1;
+                }
+                return answered;
+            })));
+
+            Assert.Equal([40, 40], answers);
+        }
+        finally
+        {
+            await server.StopAsync(default);
+        }
     }
 
     private static VpnServiceController NewController()
