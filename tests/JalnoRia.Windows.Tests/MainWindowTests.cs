@@ -52,7 +52,10 @@ public sealed class MainWindowTests
 
         window.LanguageSelector.SelectedItem = Localization.SupportedLanguages.Single(option => option.Code == "en");
         Assert.Equal("Profiles", window.ProfilesTitleText.Text);
-        await Task.Delay(200);
+        for (var wait = 0; wait < 100 && (await store.LoadAsync()).Language != "en"; wait++)
+        {
+            await Task.Delay(50);
+        }
         Assert.Equal("en", (await store.LoadAsync()).Language);
         window.Close();
     }
