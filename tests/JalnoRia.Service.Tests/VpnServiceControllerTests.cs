@@ -33,6 +33,8 @@ public sealed class VpnServiceControllerTests
     [Fact]
     public async Task Start_RunsSingBoxProfileUntilStopped()
     {
+        // The engine log outlives a run, so this run's engine output is told apart by its own server name.
+        var server = $"{Guid.NewGuid():N}.example.test";
         using var listener = new HttpListener();
         var url = $"http://127.0.0.1:{FreePort()}/";
         listener.Prefixes.Add(url);
@@ -40,7 +42,7 @@ public sealed class VpnServiceControllerTests
         _ = Task.Run(async () =>
         {
             var context = await listener.GetContextAsync();
-            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(Config));
+            await context.Response.OutputStream.WriteAsync(Encoding.UTF8.GetBytes(Config.Replace("vpn.example.test", server)));
             context.Response.Close();
         });
         var controller = NewController();
@@ -48,13 +50,14 @@ public sealed class VpnServiceControllerTests
         var start = await controller.HandleAsync(new ServiceRequest("start", Authorization(url + "profile.json")), default);
         Assert.True(start.Success, start.Error);
         var status = (await controller.HandleAsync(new ServiceRequest("status"), default)).Status!;
-        for (var i = 0; i < 50 && !status.RecentLogs.Contains("outbound vless tag=corp server=vpn.example.test:443"); i++)
+        for (var i = 0; i < 50 && !status.RecentLogs.Contains($"outbound vless tag=corp server={server}:443"); i++)
         {
             await Task.Delay(100);
             status = (await controller.HandleAsync(new ServiceRequest("status"), default)).Status!;
         }
 
         Assert.True(status.Running, status.LastError);
+        Assert.Contains($"outbound vless tag=corp server={server}:443", status.RecentLogs);
         Assert.Contains("inbound tun tag=tun-in interface_name=jrtest0", status.RecentLogs);
         Assert.Equal(("singBox", ProfileId.ToString()), (status.Engine, status.ActiveProfileId));
         Assert.NotNull(status.Diagnostics);
