@@ -12,12 +12,7 @@ public sealed class UpdateClient
 {
     private static readonly HttpClient Http = new();
 
-    /// <summary>
-    /// Major.minor.build of the client assembly, the form the window title shows.
-    /// </summary>
-    public Version CurrentVersion { get; } = typeof(UpdateClient).Assembly.GetName().Version is { } version
-        ? new Version(version.Major, version.Minor, Math.Max(version.Build, 0))
-        : new Version(0, 0, 0);
+    public Version CurrentVersion => ServiceCompatibility.ClientVersion;
 
     public async Task<WindowsUpdateMetadata?> CheckAsync(CancellationToken cancellationToken)
     {
