@@ -13,12 +13,7 @@ internal sealed class OpenVpnSession(string openVpnPath, OpenVpnCredentialStore 
     public Process Start(Guid profileId)
     {
         var stored = credentials.Load(profileId);
-        var inspection = OpenVpnProfileValidator.Inspect(stored.Config);
-        if (!inspection.IsValid)
-        {
-            throw new InvalidDataException(string.Join(" ", inspection.Errors));
-        }
-
+        var inspection = InspectValid(stored.Config);
         var material = new OpenVpnRuntimeMaterial(stored.Config, stored.Username, stored.Pin, inspection.AuthenticationMode);
         var directory = ServicePaths.OpenVpnRuntimeDirectory;
         ServiceFilePermissions.EnsureSecureDirectory(directory);
@@ -32,6 +27,15 @@ internal sealed class OpenVpnSession(string openVpnPath, OpenVpnCredentialStore 
             arguments.AddRange(["--auth-user-pass", credentialsPath]);
         }
         return EngineProcess.Start(openVpnPath, arguments, ServicePaths.OpenVpnLogPath);
+    }
+
+    /// <summary>
+    /// Inspects a profile and throws with its errors unless it keeps every managed-profile rule.
+    /// </summary>
+    public static OpenVpnProfileInspection InspectValid(string config)
+    {
+        var inspection = OpenVpnProfileValidator.Inspect(config);
+        return inspection.IsValid ? inspection : throw new InvalidDataException(string.Join(" ", inspection.Errors));
     }
 
     public static void RemoveRuntimeFiles()

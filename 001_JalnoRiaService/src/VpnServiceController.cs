@@ -179,11 +179,7 @@ internal sealed class VpnServiceController(string singBoxPath, string openVpnPat
         }
 
         var config = await Http.GetStringAsync(authorization.SourceUrl, cancellationToken);
-        var inspection = OpenVpnProfileValidator.Inspect(config);
-        if (!inspection.IsValid)
-        {
-            throw new InvalidDataException(string.Join(" ", inspection.Errors));
-        }
+        var inspection = OpenVpnSession.InspectValid(config);
         if (inspection.AuthenticationMode == OpenVpnAuthenticationMode.CertificateAndCredentials &&
             (string.IsNullOrWhiteSpace(request.Username) || string.IsNullOrWhiteSpace(request.Pin)))
         {
