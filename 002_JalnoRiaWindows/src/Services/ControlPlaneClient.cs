@@ -21,14 +21,20 @@ public sealed class ControlPlaneClient
     private static readonly HttpClient Http = new();
     private readonly DeviceInfoProvider _deviceInfoProvider = new();
     private readonly DeviceIdentityStore _identityStore = new();
+    private string? _deviceId;
 
     private sealed record ErrorBody(string? Error);
 
+    /// <summary>
+    /// Read once: it comes from the machine id, and reading device info lists every network adapter.
+    /// </summary>
+    private string DeviceId => _deviceId ??= _deviceInfoProvider.GetDeviceInfo().DeviceId;
+
     public Task<bool> HasDeviceIdentityAsync(CancellationToken cancellationToken)
-        => _identityStore.ExistsAsync(_deviceInfoProvider.GetDeviceInfo().DeviceId, cancellationToken);
+        => _identityStore.ExistsAsync(DeviceId, cancellationToken);
 
     public Task<string> GetDeviceIdentifierAsync(CancellationToken cancellationToken)
-        => Task.FromResult(_deviceInfoProvider.GetDeviceInfo().DeviceId);
+        => Task.FromResult(DeviceId);
 
     public async Task<EnrollmentResponse> EnrollAsync(string enrollmentToken, CancellationToken cancellationToken)
     {
@@ -115,7 +121,7 @@ public sealed class ControlPlaneClient
 
         if (signed)
         {
-            var identity = await _identityStore.LoadOrCreateAsync(_deviceInfoProvider.GetDeviceInfo().DeviceId, cancellationToken);
+            var identity = await _identityStore.LoadOrCreateAsync(DeviceId, cancellationToken);
             var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(CultureInfo.InvariantCulture);
             request.Headers.Add("X-Device-Id", identity.DeviceIdentifier);
             request.Headers.Add("X-Device-Timestamp", timestamp);
