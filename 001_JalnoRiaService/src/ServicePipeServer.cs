@@ -57,7 +57,7 @@ internal sealed class ServicePipeServer(VpnServiceController controller) : Backg
                         ?? throw new InvalidDataException("Request is empty.");
                     response = await controller.HandleAsync(request, cancellationToken);
                 }
-                catch (JsonException ex)
+                catch (Exception ex) when (ex is JsonException or InvalidDataException)
                 {
                     response = new ServiceResponse(false, ex.Message);
                 }
