@@ -437,7 +437,7 @@ public sealed partial class MainWindow : Window
                 FontWeight.SemiBold,
                 isDisconnectAction: true);
             SetConnectionStatus(connected: true);
-            DurationText.Text = TimeSpan.FromSeconds(status.ElapsedSeconds).ToString(@"hh\:mm\:ss");
+            DurationText.Text = (status.ElapsedSeconds / 3600).ToString("00") + TimeSpan.FromSeconds(status.ElapsedSeconds).ToString(@"\:mm\:ss");
             NetworkUsageText.Text = FormatBytes(status.UploadedBytes) + " / " + FormatBytes(status.DownloadedBytes);
             ResourceUsageText.Text = $"{status.CpuPercent:0.0}% / {FormatBytes(status.MemoryBytes)}";
             UpdateNetworkActivity(status);

@@ -355,6 +355,9 @@ public sealed partial class MainWindow : Window
                         case ControlPlaneConfigurationState.Disabled:
                             progress.IsVisible = false;
                             errorText.Text = "Device or user access is disabled.";
+                            requestButton.IsEnabled = true;
+                            cancelButton.IsEnabled = true;
+                            tokenBox.IsEnabled = true;
                             return;
                     }
                     await Task.Delay(TimeSpan.FromSeconds(3), dialogCancellation.Token);

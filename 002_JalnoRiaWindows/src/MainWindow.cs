@@ -82,7 +82,6 @@ public sealed partial class MainWindow : Window
         }
         catch (Exception ex)
         {
-            _settings = new AppSettings();
             RefreshProfilesList(null);
             AppendLog("Startup recovery kept JalnoRia open after " + ex.GetType().Name + ".");
             _statsTimer.Start();
@@ -420,27 +419,34 @@ public sealed partial class MainWindow : Window
         var status = await TryGetServiceStatusAsync();
         if (status?.Running == true)
         {
-            await _serviceClient.StopAsync(_shutdown.Token);
-            await CompleteActiveConnectionSessionAsync(status);
-            SetDisconnected();
-            _connectedProfileId = null;
-            AppendLog("VPN stopped.");
+            try
+            {
+                await _serviceClient.StopAsync(_shutdown.Token);
+                await CompleteActiveConnectionSessionAsync(status);
+                SetDisconnected();
+                _connectedProfileId = null;
+                AppendLog("VPN stopped.");
+            }
+            catch (Exception ex)
+            {
+                AppendLog("Stop failed: " + ex.Message);
+            }
             return;
         }
 
-        if (await _controlPlaneClient.HasDeviceIdentityAsync(_shutdown.Token))
-        {
-            var syncState = await TrySynchronizeManagedProfilesAsync();
-            if (syncState is not null && syncState != ControlPlaneConfigurationState.Ready)
-            {
-                AppendLog($"VPN start blocked while control plane state is {syncState}.");
-                return;
-            }
-        }
-        var authorization = await CreateVpnStartAuthorizationAsync();
-        if (authorization is null) return;
         try
         {
+            if (await _controlPlaneClient.HasDeviceIdentityAsync(_shutdown.Token))
+            {
+                var syncState = await TrySynchronizeManagedProfilesAsync();
+                if (syncState is not null && syncState != ControlPlaneConfigurationState.Ready)
+                {
+                    AppendLog($"VPN start blocked while control plane state is {syncState}.");
+                    return;
+                }
+            }
+            var authorization = await CreateVpnStartAuthorizationAsync();
+            if (authorization is null) return;
             ResetConnectionStats();
             await _serviceClient.StartAsync(authorization, _shutdown.Token);
             if (ProfilesList.SelectedItem is ProfileEntry selected)

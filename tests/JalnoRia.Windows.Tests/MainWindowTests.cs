@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless;
 using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using JalnoRia.Windows.Models;
 using JalnoRia.Windows.Services;
 using Xunit;
@@ -58,6 +59,53 @@ public sealed class MainWindowTests
         }
         Assert.Equal("en", (await store.LoadAsync()).Language);
         window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task ControlPlaneAnswerThatIsNotJsonNeitherDropsTheProfilesNorEndsTheWindow()
+    {
+        using var server = new LoopbackServer((request, _) => request.Url!.AbsolutePath == "/api/v1/devices/enroll"
+            ? (200, """{"deviceIdentifier":"device","status":"Active"}""")
+            : (200, "<html>Sign in to the network</html>"));
+        Environment.SetEnvironmentVariable("JALNORIA_CONTROL_PLANE_URL", server.Url);
+        var store = new ProfileStore();
+        try
+        {
+            await new ControlPlaneClient().EnrollAsync("token", CancellationToken.None);
+            await store.SaveAsync(new AppSettings
+            {
+                Profiles = [new ProfileEntry { Id = "p1", Name = "Office", Url = "https://vpn.example/office.json" }],
+                LastSelectedProfileId = "p1"
+            });
+
+            var window = new MainWindow();
+            window.Show();
+            await WaitUntilAsync(() => Logged(window, "Startup recovery kept JalnoRia open after JsonException."));
+            window.LanguageSelector.SelectedItem = Localization.SupportedLanguages.Single(option => option.Code == "ru");
+            for (var wait = 0; wait < 100 && (await store.LoadAsync()).Language != "ru"; wait++)
+            {
+                await Task.Delay(50);
+            }
+            Assert.Equal(["Office"], (await store.LoadAsync()).Profiles.Select(profile => profile.Name));
+
+            window.ProfilesList.SelectedIndex = 0;
+            window.ConnectionButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await WaitUntilAsync(() => window.LogPanel.Children.OfType<SelectableTextBlock>().Any(line => line.Text?.Contains("Start failed: '<'") == true));
+            window.Close();
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("JALNORIA_CONTROL_PLANE_URL", null);
+        }
+    }
+
+    private static async Task WaitUntilAsync(Func<bool> condition)
+    {
+        for (var wait = 0; wait < 100 && !condition(); wait++)
+        {
+            await Task.Delay(50);
+        }
+        Assert.True(condition());
     }
 
     private static bool Logged(MainWindow window, string text)
