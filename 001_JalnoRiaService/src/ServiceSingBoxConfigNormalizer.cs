@@ -88,7 +88,7 @@ internal static class ServiceSingBoxConfigNormalizer
 
         server.Remove("address");
         server["type"] = type;
-        server["server"] = uri.Host;
+        server["server"] = uri.DnsSafeHost;
         RemoveDirectDetour(server);
 
         if (!uri.IsDefaultPort)
