@@ -326,20 +326,27 @@ public sealed partial class MainWindow : Window
 
     private async void ValidateProfile_Click(object? sender, RoutedEventArgs e)
     {
-        var selectedBeforeSync = (ProfilesList.SelectedItem as ProfileEntry)?.Id;
-        var syncState = await TrySynchronizeManagedProfilesAsync();
-        var selected = _settings.Profiles.FirstOrDefault(item => item.Id == selectedBeforeSync);
-        if (selected?.IsManaged == true && syncState != ControlPlaneConfigurationState.Ready)
+        try
         {
-            AppendLog("Managed profile validation requires an approved, published configuration.");
-            return;
+            var selectedBeforeSync = (ProfilesList.SelectedItem as ProfileEntry)?.Id;
+            var syncState = await TrySynchronizeManagedProfilesAsync();
+            var selected = _settings.Profiles.FirstOrDefault(item => item.Id == selectedBeforeSync);
+            if (selected?.IsManaged == true && syncState != ControlPlaneConfigurationState.Ready)
+            {
+                AppendLog("Managed profile validation requires an approved, published configuration.");
+                return;
+            }
+            if (selected?.IsOpenVpn == true && syncState == ControlPlaneConfigurationState.Ready)
+            {
+                AppendLog("Managed OpenVPN profile validated and stored securely by the VPN service.");
+                return;
+            }
+            await DownloadAndValidateSelectedProfileAsync();
         }
-        if (selected?.IsOpenVpn == true && syncState == ControlPlaneConfigurationState.Ready)
+        catch (Exception ex)
         {
-            AppendLog("Managed OpenVPN profile validated and stored securely by the VPN service.");
-            return;
+            AppendValidationFailure(ex);
         }
-        await DownloadAndValidateSelectedProfileAsync();
     }
 
     private async void RequestProfiles_Click(object? sender, RoutedEventArgs e)

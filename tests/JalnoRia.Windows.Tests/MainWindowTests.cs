@@ -91,6 +91,8 @@ public sealed class MainWindowTests
             window.ProfilesList.SelectedIndex = 0;
             window.ConnectionButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             await WaitUntilAsync(() => window.LogPanel.Children.OfType<SelectableTextBlock>().Any(line => line.Text?.Contains("Start failed: '<'") == true));
+            window.ValidateProfileButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            await WaitUntilAsync(() => window.LogPanel.Children.OfType<SelectableTextBlock>().Any(line => line.Text?.Contains("Validation failed after 1 attempt: '<'") == true));
             window.Close();
         }
         finally
