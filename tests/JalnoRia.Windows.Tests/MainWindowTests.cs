@@ -53,11 +53,7 @@ public sealed class MainWindowTests
 
         window.LanguageSelector.SelectedItem = Localization.SupportedLanguages.Single(option => option.Code == "en");
         Assert.Equal("Profiles", window.ProfilesTitleText.Text);
-        for (var wait = 0; wait < 100 && (await store.LoadAsync()).Language != "en"; wait++)
-        {
-            await Task.Delay(50);
-        }
-        Assert.Equal("en", (await store.LoadAsync()).Language);
+        await WaitForSavedLanguageAsync(store, "en");
         window.Close();
     }
 
@@ -82,17 +78,14 @@ public sealed class MainWindowTests
             window.Show();
             await WaitUntilAsync(() => Logged(window, "Startup recovery kept JalnoRia open after JsonException."));
             window.LanguageSelector.SelectedItem = Localization.SupportedLanguages.Single(option => option.Code == "ru");
-            for (var wait = 0; wait < 100 && (await store.LoadAsync()).Language != "ru"; wait++)
-            {
-                await Task.Delay(50);
-            }
+            await WaitForSavedLanguageAsync(store, "ru");
             Assert.Equal(["Office"], (await store.LoadAsync()).Profiles.Select(profile => profile.Name));
 
             window.ProfilesList.SelectedIndex = 0;
             window.ConnectionButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await WaitUntilAsync(() => window.LogPanel.Children.OfType<SelectableTextBlock>().Any(line => line.Text?.Contains("Start failed: '<'") == true));
+            await WaitUntilAsync(() => LoggedContaining(window, "Start failed: '<'"));
             window.ValidateProfileButton.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
-            await WaitUntilAsync(() => window.LogPanel.Children.OfType<SelectableTextBlock>().Any(line => line.Text?.Contains("Validation failed after 1 attempt: '<'") == true));
+            await WaitUntilAsync(() => LoggedContaining(window, "Validation failed after 1 attempt: '<'"));
             window.Close();
         }
         finally
@@ -110,6 +103,18 @@ public sealed class MainWindowTests
         Assert.True(condition());
     }
 
+    private static async Task WaitForSavedLanguageAsync(ProfileStore store, string language)
+    {
+        for (var wait = 0; wait < 100 && (await store.LoadAsync()).Language != language; wait++)
+        {
+            await Task.Delay(50);
+        }
+        Assert.Equal(language, (await store.LoadAsync()).Language);
+    }
+
     private static bool Logged(MainWindow window, string text)
         => window.LogPanel.Children.OfType<SelectableTextBlock>().Any(line => line.Text?.EndsWith(text) == true);
+
+    private static bool LoggedContaining(MainWindow window, string text)
+        => window.LogPanel.Children.OfType<SelectableTextBlock>().Any(line => line.Text?.Contains(text) == true);
 }
