@@ -45,7 +45,7 @@ public sealed partial class MainWindow : Window
         var errorText = new TextBlock
         {
             Foreground = Brushes.Firebrick,
-            TextWrapping = Avalonia.Media.TextWrapping.Wrap
+            TextWrapping = TextWrapping.Wrap
         };
 
         var acceptButton = new Button
@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Window
             var entry = new SelectableTextBlock
             {
                 Text = line,
-                TextWrapping = Avalonia.Media.TextWrapping.Wrap,
+                TextWrapping = TextWrapping.Wrap,
                 FontFamily = new FontFamily("Consolas, Cascadia Mono, Menlo"),
                 FontSize = 13,
                 Foreground = isError

@@ -2,7 +2,10 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Http.Json;
 using System.Text.Json;
+using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Layout;
+using Avalonia.Media;
 using Avalonia.Platform;
 using JalnoRia.Windows.Models;
 using JalnoRia.Windows.Services;
@@ -69,12 +72,12 @@ public sealed partial class MainWindow : Window
             CanResize = false,
             Content = new StackPanel
             {
-                Margin = new Avalonia.Thickness(20),
+                Margin = new Thickness(20),
                 Spacing = 18,
                 Children =
                 {
-                    new TextBlock { Text = Text(TextKey.UpdateInstalled), TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 15 },
-                    new Button { Content = Text(TextKey.Ok), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, MinWidth = 82 }
+                    new TextBlock { Text = Text(TextKey.UpdateInstalled), TextWrapping = TextWrapping.Wrap, FontSize = 15 },
+                    new Button { Content = Text(TextKey.Ok), HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 82 }
                 }
             }
         };
@@ -85,7 +88,7 @@ public sealed partial class MainWindow : Window
 
     private async Task ShowInfoDialogAsync(string title, string message)
     {
-        var ok = new Button { Content = Text(TextKey.Ok), HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right, MinWidth = 82 };
+        var ok = new Button { Content = Text(TextKey.Ok), HorizontalAlignment = HorizontalAlignment.Right, MinWidth = 82 };
         var dialog = new Window
         {
             Title = title,
@@ -95,11 +98,11 @@ public sealed partial class MainWindow : Window
             CanResize = false,
             Content = new StackPanel
             {
-                Margin = new Avalonia.Thickness(20),
+                Margin = new Thickness(20),
                 Spacing = 18,
                 Children =
                 {
-                    new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 15 },
+                    new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, FontSize = 15 },
                     ok
                 }
             }
@@ -111,8 +114,8 @@ public sealed partial class MainWindow : Window
     private async Task<bool> ShowConfirmDialogAsync(string title, string message)
     {
         var confirmed = false;
-        var yes = new Button { Content = Text(TextKey.Yes), MinWidth = 82, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
-        var no = new Button { Content = Text(TextKey.No), MinWidth = 82, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
+        var yes = new Button { Content = Text(TextKey.Yes), MinWidth = 82, HorizontalAlignment = HorizontalAlignment.Right };
+        var no = new Button { Content = Text(TextKey.No), MinWidth = 82, HorizontalAlignment = HorizontalAlignment.Right };
         var dialog = new Window
         {
             Title = title,
@@ -122,15 +125,15 @@ public sealed partial class MainWindow : Window
             CanResize = false,
             Content = new StackPanel
             {
-                Margin = new Avalonia.Thickness(20),
+                Margin = new Thickness(20),
                 Spacing = 18,
                 Children =
                 {
-                    new TextBlock { Text = message, TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 15 },
+                    new TextBlock { Text = message, TextWrapping = TextWrapping.Wrap, FontSize = 15 },
                     new StackPanel
                     {
-                        Orientation = Avalonia.Layout.Orientation.Horizontal,
-                        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+                        Orientation = Orientation.Horizontal,
+                        HorizontalAlignment = HorizontalAlignment.Right,
                         Spacing = 8,
                         Children = { no, yes }
                     }
@@ -276,11 +279,11 @@ public sealed partial class MainWindow : Window
         _enrollmentDialogOpen = true;
         var dialogCancellation = CancellationTokenSource.CreateLinkedTokenSource(_shutdown.Token);
         var tokenBox = new TextBox { Watermark = Text(TextKey.EnrollmentToken), MinWidth = 380, PasswordChar = '•' };
-        var statusText = new TextBlock { Text = Text(TextKey.GetVpnProfiles), TextWrapping = Avalonia.Media.TextWrapping.Wrap, FontSize = 16, FontWeight = Avalonia.Media.FontWeight.SemiBold };
-        var errorText = new TextBlock { Foreground = Avalonia.Media.Brushes.Firebrick, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        var statusText = new TextBlock { Text = Text(TextKey.GetVpnProfiles), TextWrapping = TextWrapping.Wrap, FontSize = 16, FontWeight = FontWeight.SemiBold };
+        var errorText = new TextBlock { Foreground = Brushes.Firebrick, TextWrapping = TextWrapping.Wrap };
         var progress = new ProgressBar { IsIndeterminate = true, Height = 8, IsVisible = false };
-        var requestButton = new Button { Content = Text(TextKey.RequestProfiles), MinWidth = 110, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
-        var cancelButton = new Button { Content = Text(TextKey.Cancel), MinWidth = 90, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right };
+        var requestButton = new Button { Content = Text(TextKey.RequestProfiles), MinWidth = 110, HorizontalAlignment = HorizontalAlignment.Right };
+        var cancelButton = new Button { Content = Text(TextKey.Cancel), MinWidth = 90, HorizontalAlignment = HorizontalAlignment.Right };
         var dialog = new Window
         {
             Title = "JalnoRia corp — Windows_corp",
@@ -290,7 +293,7 @@ public sealed partial class MainWindow : Window
             CanResize = false,
             Content = new StackPanel
             {
-                Margin = new Avalonia.Thickness(24),
+                Margin = new Thickness(24),
                 Spacing = 14,
                 Children =
                 {
@@ -300,8 +303,8 @@ public sealed partial class MainWindow : Window
                     errorText,
                     new StackPanel
                     {
-                        Orientation = Avalonia.Layout.Orientation.Horizontal,
-                        HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Right,
+                        Orientation = Orientation.Horizontal,
+                        HorizontalAlignment = HorizontalAlignment.Right,
                         Spacing = 8,
                         Children = { cancelButton, requestButton }
                     }

@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
     private readonly UpdateClient _updateClient = new();
     private readonly ControlPlaneClient _controlPlaneClient = new();
     private readonly UsbCollectorRegistrationClient _usbCollectorRegistrationClient = new();
-    private readonly System.Collections.Generic.List<JalnoRia.Windows.NetworkActivitySample> _networkActivitySamples = new();
+    private readonly List<NetworkActivitySample> _networkActivitySamples = new();
     private readonly DispatcherTimer _statsTimer = new();
     private readonly CancellationTokenSource _shutdown = new();
     private readonly SemaphoreSlim _connectionTelemetryGate = new(1, 1);
@@ -74,7 +74,7 @@ public sealed partial class MainWindow : Window
 
     private readonly DateTimeOffset _serviceStartupGraceUntil = DateTimeOffset.UtcNow.Add(ServiceStartupGracePeriod);
 
-    private async System.Threading.Tasks.Task LoadProfilesSafelyAsync()
+    private async Task LoadProfilesSafelyAsync()
     {
         try
         {
@@ -89,13 +89,13 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task LoadProfilesAsync()
+    private async Task LoadProfilesAsync()
     {
         _settings = await _profileStore.LoadAsync();
-        _settings.ConnectionSessions ??= new System.Collections.Generic.List<ConnectionSessionTelemetry>();
+        _settings.ConnectionSessions ??= new List<ConnectionSessionTelemetry>();
         if (_profileStore.LastRecoveryBackupPath is not null)
         {
-            AppendLog("Invalid profile settings were reset. Backup: " + System.IO.Path.GetFileName(_profileStore.LastRecoveryBackupPath));
+            AppendLog("Invalid profile settings were reset. Backup: " + Path.GetFileName(_profileStore.LastRecoveryBackupPath));
         }
 
         SetLanguage(_settings.Language);
@@ -135,7 +135,7 @@ public sealed partial class MainWindow : Window
         await ShowUpdateNoticeIfNeededAsync();
     }
 
-    private async System.Threading.Tasks.Task EnsureUsbMonitoringInstalledAsync()
+    private async Task EnsureUsbMonitoringInstalledAsync()
     {
         try
         {
@@ -471,7 +471,7 @@ public sealed partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task<string?> DownloadAndValidateSelectedProfileAsync()
+    private async Task<string?> DownloadAndValidateSelectedProfileAsync()
     {
         if (ProfilesList.SelectedItem is not ProfileEntry selected)
         {
