@@ -39,7 +39,7 @@ public sealed class NetworkActivityGraph : Control
     public override void Render(DrawingContext context)
     {
         base.Render(context);
-        var size = Bounds;
+        var size = Bounds.Size;
         var bounds = new Rect(0, 0, size.Width, size.Height);
         context.FillRectangle(BackgroundBrush, bounds);
         if (size.Width <= 0 || size.Height <= 0)

@@ -62,6 +62,6 @@ internal sealed class JalnoRiaServiceClient
 }
 
 /// <summary>
-/// The VPN service refused a request or could not be reached; the message is the service's own error.
+/// The VPN service refused a request or could not be reached; the message is the service's own error when it sent one.
 /// </summary>
 public sealed class VpnServiceException(string message) : Exception(message);
