@@ -298,10 +298,10 @@ public sealed partial class MainWindow : Window
         SetConnectionValueBrush(ConnectedValueBrush);
         if (refreshNetworkIdentity)
         {
-            RefreshNetworkIdentityAsync();
+            _ = RefreshNetworkIdentityAsync();
         }
 
-        RefreshServiceStatusAsync();
+        _ = RefreshServiceStatusAsync();
     }
 
     private void SetDisconnected(bool refreshNetworkIdentity = true, bool resetStats = false)
@@ -317,7 +317,7 @@ public sealed partial class MainWindow : Window
         SetConnectionValueBrush(DisconnectedValueBrush);
         if (refreshNetworkIdentity)
         {
-            RefreshNetworkIdentityAsync();
+            _ = RefreshNetworkIdentityAsync();
         }
 
         if (resetStats)
@@ -529,8 +529,8 @@ public sealed partial class MainWindow : Window
             ? Text(TextKey.Connected)
             : Text(TextKey.Disconnected);
         ConnectionStatusText.Foreground = connected
-            ? new SolidColorBrush(Color.Parse("#16A34A"))
-            : new SolidColorBrush(Color.Parse("#111827"));
+            ? ConnectedValueBrush
+            : DisconnectedValueBrush;
     }
 
     private void SetConnectionButton(
@@ -618,7 +618,7 @@ public sealed partial class MainWindow : Window
     {
         var elapsedMinutes = Math.Max(connectionDuration.TotalMinutes, 0);
         var selectedMinutes = NetworkActivityScaleMinutes.FirstOrDefault(minutes => elapsedMinutes <= minutes);
-        return TimeSpan.FromMinutes(selectedMinutes == 0 ? 30 : selectedMinutes);
+        return selectedMinutes == 0 ? NetworkActivityWindow : TimeSpan.FromMinutes(selectedMinutes);
     }
 
     private string FormatMinutes(TimeSpan value)

@@ -66,7 +66,7 @@ public sealed partial class MainWindow : Window
         ApplyLanguage();
         ConfigureStatsTimer();
         Opened += async (_, _) => await LoadProfilesSafelyAsync();
-        Closing += async (_, _) =>
+        Closing += (_, _) =>
         {
             _shutdown.Cancel();
         };
