@@ -4,6 +4,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 
 namespace JalnoRia.Service;
 
@@ -201,13 +202,13 @@ internal static partial class OpenVpnProfileValidator
         {
             errors.Add("OpenVPN profile must contain inline <tls-auth> or <tls-crypt> material.");
         }
-        foreach (var transport in directives.Where(item =>
+        foreach (var tlsKeyDirective in directives.Where(item =>
             item.Name.Equals("tls-auth", StringComparison.OrdinalIgnoreCase) ||
             item.Name.Equals("tls-crypt", StringComparison.OrdinalIgnoreCase)))
         {
-            if (!FirstValue(transport.Value).Equals("[inline]", StringComparison.OrdinalIgnoreCase))
+            if (!FirstValue(tlsKeyDirective.Value).Equals("[inline]", StringComparison.OrdinalIgnoreCase))
             {
-                errors.Add($"External OpenVPN '{transport.Name}' files are not allowed.");
+                errors.Add($"External OpenVPN '{tlsKeyDirective.Name}' files are not allowed.");
             }
         }
         if (!directives.Any(item =>
@@ -338,10 +339,10 @@ internal static partial class OpenVpnProfileValidator
         return value.Split([' ', '\t'], StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
     }
 
-    [System.Text.RegularExpressions.GeneratedRegex(
+    [GeneratedRegex(
         "^<(ca|cert|key|tls-auth|tls-crypt)>$",
-        System.Text.RegularExpressions.RegexOptions.CultureInvariant | System.Text.RegularExpressions.RegexOptions.IgnoreCase)]
-    private static partial System.Text.RegularExpressions.Regex InlineOpeningTag();
+        RegexOptions.CultureInvariant | RegexOptions.IgnoreCase)]
+    private static partial Regex InlineOpeningTag();
 }
 
 internal sealed class OpenVpnCredentialStore

@@ -5,7 +5,7 @@ namespace JalnoRia.Service;
 
 internal static class ServiceSingBoxConfigNormalizer
 {
-    private static readonly JsonSerializerOptions JsonOptions = new()
+    private static readonly JsonSerializerOptions IndentedJsonOptions = new()
     {
         WriteIndented = true
     };
@@ -23,7 +23,7 @@ internal static class ServiceSingBoxConfigNormalizer
         // Runs after the DNS rewrite so addresses just converted to type "local" count when
         // picking the resolver.
         changed |= EnsureDefaultDomainResolver(root);
-        return changed ? root.ToJsonString(JsonOptions) : json;
+        return changed ? root.ToJsonString(IndentedJsonOptions) : json;
     }
 
     private static bool NormalizeDnsServers(JsonObject root)
@@ -115,9 +115,8 @@ internal static class ServiceSingBoxConfigNormalizer
             return false;
         }
 
-        var localTag = FindLocalDnsTag(root);
         // Prefers the first tagged server of type local, else the first tagged server of any type.
-        var tag = localTag ?? FindFirstDnsTag(root);
+        var tag = FindLocalDnsTag(root) ?? FindFirstDnsTag(root);
         if (string.IsNullOrWhiteSpace(tag))
         {
             return false;

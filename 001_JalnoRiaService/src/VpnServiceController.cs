@@ -16,7 +16,7 @@ internal sealed class VpnServiceController(string singBoxPath, string openVpnPat
     private static readonly HttpClient Http = new();
 
     private readonly SemaphoreSlim _gate = new(1, 1);
-    private readonly Lock _state = new();
+    private readonly Lock _stateLock = new();
     private readonly ConnectionStatsTracker _stats = new();
     private readonly OpenVpnCredentialStore _credentials = new();
     private Process? _process;
@@ -58,7 +58,7 @@ internal sealed class VpnServiceController(string singBoxPath, string openVpnPat
 
     private ServiceStatus GetStatus()
     {
-        lock (_state)
+        lock (_stateLock)
         {
             if (_process is { HasExited: true } && _lastError is null)
             {
@@ -113,7 +113,7 @@ internal sealed class VpnServiceController(string singBoxPath, string openVpnPat
                 throw new InvalidDataException($"VPN engine '{manifest.Engine}' is not supported.");
             }
 
-            lock (_state)
+            lock (_stateLock)
             {
                 _process = process;
                 _engine = expectation is null ? OpenVpn : SingBox;
@@ -145,7 +145,7 @@ internal sealed class VpnServiceController(string singBoxPath, string openVpnPat
     private void StopEngine()
     {
         Process? process;
-        lock (_state)
+        lock (_stateLock)
         {
             process = _process;
             _process = null;
